@@ -30,7 +30,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2
     {
-        const string Bridge = "(function(){var t=new EventTarget();chrome.webview={postMessage:function(m){dalgonaPost(location.href+' '+JSON.stringify(m))},addEventListener:t.addEventListener.bind(t),dispatch:function(d){t.dispatchEvent(new MessageEvent('message',{data:d}))}}})()";
+        const string Bridge = "(function(){var t=new EventTarget();window.chrome=window.chrome||{};chrome.webview={postMessage:function(m){dalgonaPost(location.href+' '+JSON.stringify(m))},addEventListener:t.addEventListener.bind(t),dispatch:function(d){t.dispatchEvent(new MessageEvent('message',{data:d}))}}})()";
         ClientWebSocket socket = new ClientWebSocket();
         SemaphoreSlim sending = new SemaphoreSlim(1);
         Dictionary<int, TaskCompletionSource<Json>> waiting = new Dictionary<int, TaskCompletionSource<Json>>();
@@ -48,6 +48,7 @@ namespace Microsoft.Web.WebView2.Core
             target = (string)page["id"];
             await socket.ConnectAsync(new Uri((string)page["webSocketDebuggerUrl"]), CancellationToken.None);
             Receive();
+            await Send("Runtime.enable");
             await Send("Runtime.addBinding", new { name = "dalgonaPost" });
             await Send("Page.addScriptToEvaluateOnNewDocument", new { source = Bridge });
             await Send("Target.setDiscoverTargets", new { discover = true });
