@@ -48,6 +48,7 @@ namespace Microsoft.Web.WebView2.Core
             target = (string)page["id"];
             await socket.ConnectAsync(new Uri((string)page["webSocketDebuggerUrl"]), CancellationToken.None);
             Receive();
+            await Send("Page.enable");
             await Send("Runtime.enable");
             await Send("Runtime.addBinding", new { name = "dalgonaPost" });
             await Send("Page.addScriptToEvaluateOnNewDocument", new { source = Bridge });
