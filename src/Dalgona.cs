@@ -3,8 +3,8 @@
  * and a node.exe helper, one JSON object per line over its standard input and output. Page
  * messages go to the helper's stdin, except the browser action, which opens a fixed page in the
  * default browser. Each stdout line goes back to the page and can clear the working flag that
- * repair or play set; that flag blocks closing. In self-test the window is hidden, and the page is
- * checked once the helper reports online.
+ * repair or play set; that flag blocks closing while the helper runs. In self-test the window is
+ * hidden, and the page is checked once the helper reports online.
  */
 using System;
 using System.Diagnostics;
@@ -42,7 +42,7 @@ internal class Dalgona : Form
         view.Dock = DockStyle.Fill;
         Controls.Add(view);
         FormClosing += delegate(object s, FormClosingEventArgs e) {
-            if (working && !test) { MessageBox.Show("파일 검사가 끝나면 닫아주세요."); e.Cancel = true; }
+            if (working && !test && !service.HasExited) { MessageBox.Show("파일 검사가 끝나면 닫아주세요."); e.Cancel = true; }
             else if (service != null && !service.HasExited) { service.StandardInput.Close(); }
         };
         Shown += async delegate {
@@ -75,7 +75,7 @@ internal class Dalgona : Form
                     // is disposed and otherwise marshalled to the UI thread before touching
                     // working or the WebView.
                     if (b.Data == null || IsDisposed) return;
-                    BeginInvoke(new Action(async delegate {
+                    try { BeginInvoke(new Action(async delegate {
                         // Each stdout line must be one JSON object with a string type; the raw
                         // line is forwarded to the page unchanged.
                         var r = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(b.Data);
@@ -92,7 +92,7 @@ internal class Dalgona : Form
                             Environment.ExitCode = check.Contains("function") && check.Contains("1672") ? 0 : 5;
                             Close();
                         }
-                    }));
+                    })); } catch (InvalidOperationException) { }
                 };
                 service.Start(); service.BeginOutputReadLine();
                 web.WebMessageReceived += delegate(object a, CoreWebView2WebMessageReceivedEventArgs b) {

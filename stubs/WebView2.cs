@@ -1,5 +1,5 @@
 // Stand-in for Microsoft.Web.WebView2, whose Edge runtime these machines lack: it drives Debian's
-// chromium over the DevTools protocol. Only the members that Dalgona.cs uses are here.
+// chromium over the DevTools protocol.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
