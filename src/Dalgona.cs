@@ -29,9 +29,9 @@ internal class Dalgona : Form
     /// </summary>
     bool test, working;
     JavaScriptSerializer json = new JavaScriptSerializer();
-    private Dalgona(bool check)
+    private Dalgona(bool selftest)
     {
-        test = check;
+        test = selftest;
         Text = "달고나 런처";
         StartPosition = FormStartPosition.CenterScreen;
         ClientSize = new System.Drawing.Size(1200, 760);
