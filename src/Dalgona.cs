@@ -78,8 +78,8 @@ internal class Dalgona : Form
                     try { BeginInvoke(new Action(async delegate {
                         // Each stdout line must be one JSON object with a string type; the raw
                         // line is forwarded to the page unchanged.
-                        var r = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(e.Data);
-                        string type = (string)r["type"];
+                        var message = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(e.Data);
+                        string type = (string)message["type"];
                         if (type == "done" || type == "error" || type == "started") working = false;
                         web.PostWebMessageAsJson(e.Data);
                         if (test && type == "online") {
@@ -98,8 +98,8 @@ internal class Dalgona : Form
                 web.WebMessageReceived += delegate(object s, CoreWebView2WebMessageReceivedEventArgs e) {
                     // Messages from any source other than page are ignored.
                     if (e.Source != page) return;
-                    var r = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(e.WebMessageAsJson);
-                    string action = (string)r["action"];
+                    var message = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(e.WebMessageAsJson);
+                    string action = (string)message["action"];
                     if (action == "browser")
                         Process.Start(new ProcessStartInfo("https://www.microsoft.com/link") { UseShellExecute = true });
                     else if (service.HasExited)
