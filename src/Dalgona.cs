@@ -60,8 +60,8 @@ internal class Dalgona : Form
                 web.SetVirtualHostNameToFolderMapping("dalgona.invalid", Path.Combine(folder, "ui"), CoreWebView2HostResourceAccessKind.DenyCors);
                 // Any navigation other than page is cancelled, and new windows are marked handled
                 // without one being supplied, so the view only shows the local page.
-                web.NavigationStarting += delegate(object s, CoreWebView2NavigationStartingEventArgs e) { if (e.Uri != page) e.Cancel = true; };
-                web.NewWindowRequested += delegate(object s, CoreWebView2NewWindowRequestedEventArgs e) { e.Handled = true; };
+                web.NavigationStarting += delegate(object a, CoreWebView2NavigationStartingEventArgs b) { if (b.Uri != page) b.Cancel = true; };
+                web.NewWindowRequested += delegate(object a, CoreWebView2NewWindowRequestedEventArgs b) { b.Handled = true; };
                 var info = new ProcessStartInfo(Path.Combine(folder, "node.exe"), "main.cjs");
                 info.WorkingDirectory = folder; info.UseShellExecute = false; info.CreateNoWindow = true;
                 info.RedirectStandardOutput = true; info.RedirectStandardInput = true;
@@ -70,18 +70,18 @@ internal class Dalgona : Form
                 // how node loads main.cjs.
                 info.EnvironmentVariables.Remove("NODE_OPTIONS"); info.EnvironmentVariables.Remove("NODE_PATH");
                 service = new Process(); service.StartInfo = info;
-                service.OutputDataReceived += delegate(object s, DataReceivedEventArgs e) {
+                service.OutputDataReceived += delegate(object a, DataReceivedEventArgs b) {
                     // Output events arrive on a worker thread, so lines are dropped once the form
                     // is disposed and otherwise marshalled to the UI thread before touching
                     // working or the WebView.
-                    if (e.Data == null || IsDisposed) return;
+                    if (b.Data == null || IsDisposed) return;
                     try { BeginInvoke(new Action(async delegate {
                         // Each stdout line must be one JSON object with a string type; the raw
                         // line is forwarded to the page unchanged.
-                        var message = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(e.Data);
+                        var message = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(b.Data);
                         string type = (string)message["type"];
                         if (type == "done" || type == "error" || type == "started") working = false;
-                        web.PostWebMessageAsJson(e.Data);
+                        web.PostWebMessageAsJson(b.Data);
                         if (test && type == "online") {
                             await System.Threading.Tasks.Task.Delay(300);
                             // The script returns a JSON array of title, row count, logo width,
@@ -95,10 +95,10 @@ internal class Dalgona : Form
                     })); } catch (InvalidOperationException) { }
                 };
                 service.Start(); service.BeginOutputReadLine();
-                web.WebMessageReceived += delegate(object s, CoreWebView2WebMessageReceivedEventArgs e) {
+                web.WebMessageReceived += delegate(object a, CoreWebView2WebMessageReceivedEventArgs b) {
                     // Messages from any source other than page are ignored.
-                    if (e.Source != page) return;
-                    var message = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(e.WebMessageAsJson);
+                    if (b.Source != page) return;
+                    var message = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(b.WebMessageAsJson);
                     string action = (string)message["action"];
                     if (action == "browser")
                         Process.Start(new ProcessStartInfo("https://www.microsoft.com/link") { UseShellExecute = true });
@@ -109,7 +109,7 @@ internal class Dalgona : Form
                         if (action == "repair" || action == "play") working = true;
                         // The JSON is written as one line and flushed at once, so the helper gets
                         // it without waiting on buffering.
-                        service.StandardInput.WriteLine(e.WebMessageAsJson);
+                        service.StandardInput.WriteLine(b.WebMessageAsJson);
                         service.StandardInput.Flush();
                     }
                 };
